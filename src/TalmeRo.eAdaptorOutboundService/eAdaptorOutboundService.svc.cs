@@ -884,7 +884,7 @@ if (item.model.sends[0].uri.ToLower().Contains("3dlogistics"))
                 var result = await InvokerHelper.InvokeModelMethod(recipientIntegration, log, GlobalVariables.AppPath, args);
 
                 // Pattern match for tuples
-                if (result is (bool, string) returnedTuple)
+                if (result is ValueTuple<bool, string> returnedTuple)
                 {
                     tupleResult = returnedTuple;
                     object returnedObject = tupleResult.procedureResult;

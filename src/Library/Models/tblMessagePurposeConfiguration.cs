@@ -1,0 +1,11 @@
+namespace Library.Models
+{
+    public class tblMessagePurposeConfiguration
+    {
+        public int Id { get; set; }
+        public string RecipientId { get; set; }
+        public string MessagePurpose { get; set; }
+        public bool IsActive { get; set; }
+        public int ProcedureId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Library.Models
+{
+    public class tblRecipientCountMsg
+    {
+        public int msgpurposeid { get; set; }
+    }
+}

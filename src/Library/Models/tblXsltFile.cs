@@ -1,0 +1,7 @@
+namespace Library.Models
+{
+    public class tblXsltFile
+    {
+        public int msgpurpose_id { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TalmeRo.eAdaptorOutboundService
+{
+    public enum InvokeMethodReturn
+    {
+        Success,
+        Error,
+        Failed
+    }
+}

@@ -1,0 +1,11 @@
+namespace TalmeRo.eAdaptorOutboundService
+{
+    public enum contentType
+    {
+        xml,
+        json,
+        text,
+        html,
+        iam
+    }
+}

@@ -1,0 +1,14 @@
+using System.ServiceModel;
+
+namespace TalmeRo.eHub.Common
+{
+    [ServiceContract]
+    public interface IeAdapterStreamedService
+    {
+        [OperationContract]
+        bool Ping();
+
+        [OperationContract]
+        void SendStream(SendStreamRequest request);
+    }
+}
