@@ -45,7 +45,7 @@ namespace TalmeRo.eAdaptorOutboundService
             GlobalVariables.appsettings = ConfigurationManager.AppSettings;
             var recipientid = request.Messages.Count() >= 1 ? request.Messages[0].ClientID + "_(" + OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name + ")" + _ + request.Messages[0].EmailSubject : "emptyclientid";
 
-            recipientid = Path.Combine(GlobalVariables.appsettings["LogsFolder"], recipientid ?? "").isDirectoryExist();
+            recipientid = Path.Combine(GlobalVariables.appsettings["LogsFolder"], string.Join("_", (recipientid ?? "").Split(Path.GetInvalidFileNameChars()))).isDirectoryExist();
             var logFilename = Path.Combine(recipientid, DateTime.UtcNow.ToString("yyyyMMdd")) + ".log";
 
             using (var log = new LoggerConfiguration()
@@ -87,6 +87,7 @@ namespace TalmeRo.eAdaptorOutboundService
                         if (string.IsNullOrEmpty(filename))
                             filename = string.Format("Message_{1}_{0}.xml", message.MessageTrackingID, clientid);
 
+                        filename = Path.GetFileName(filename);
                         var extension = Path.GetExtension(filename);
 
                         if (string.IsNullOrEmpty(extension))
@@ -97,7 +98,7 @@ namespace TalmeRo.eAdaptorOutboundService
                         var key = getKeyFiles(log, xmlfile, clientid);
 
                         _ = "_-_";
-                        var recipientwithxmldetails = key.recipientid.ToLower() + "_" + key.entrerpriseid.ToLower() + key.companycode.ToLower() + key.serverid.ToLower() + _ + message.EmailSubject.Trim();
+                        var recipientwithxmldetails = string.Join("_", (key.recipientid.ToLower() + "_" + key.entrerpriseid.ToLower() + key.companycode.ToLower() + key.serverid.ToLower() + _ + message.EmailSubject.Trim()).Split(Path.GetInvalidFileNameChars()));
 
                         bool isFileWriteSuccess = false;
                         if (request.Messages.Count() >= 1)
@@ -268,6 +269,7 @@ namespace TalmeRo.eAdaptorOutboundService
                                     continue;
 
                                 var errorfile = new ErrorFile();
+                                recipientModel = new RecipientIntegrationModel();
                                 errorfile.filename = item;
                                 GlobalVariables.msgerror = string.Empty;
 
@@ -281,7 +283,7 @@ namespace TalmeRo.eAdaptorOutboundService
                                     {
                                         if (filter.msgpurpose_id == -1)
                                         {
-                                            hasFilteredTransaction = filter.recipient_id.Trim().ToLower() == clientid.Trim().ToLower();
+                                            hasFilteredTransaction = filter.recipient_id.Trim().ToLower() == files.Key.recipientid.Trim().ToLower();
                                         }
                                         else if (recipientModel.msgpurpose.Id == filter.msgpurpose_id)
                                         {
@@ -316,7 +318,7 @@ namespace TalmeRo.eAdaptorOutboundService
 
                                             if (procedureResult == InvokeMethodReturn.Error)
                                             {
-                                                if (!GlobalVariables.ErrorFiles.Contains(errorfile))
+                                                if (!ErrorFiles.Contains(errorfile))
                                                 {
                                                     errorfile.model.errormsg += procedureMsg;
                                                     ErrorFiles.Add(errorfile);
@@ -372,7 +374,7 @@ namespace TalmeRo.eAdaptorOutboundService
                                         var hasClientFiltered = integrationModel.msgFilters.Where(e => e.recipient_id.ToString().ToLower().Trim().Contains(files.Key.recipientid.Trim().ToLower()) && e.msgpurpose_id == -1);
                                         if (hasClientFiltered.Count() >= 1)
                                         {
-                                            log.Information(string.Format("{0} Message has been filtered ({1}). {2})", clientid, hasClientFiltered.Count(), JsonConvert.SerializeObject(hasClientFiltered)));
+                                            log.Information(string.Format("{0} Message has been filtered ({1}). {2})", files.Key.recipientid, hasClientFiltered.Count(), JsonConvert.SerializeObject(hasClientFiltered)));
 
                                         }
                                         else

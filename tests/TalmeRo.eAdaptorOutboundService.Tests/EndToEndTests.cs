@@ -67,15 +67,26 @@ namespace TalmeRo.eAdaptorOutboundService.Tests
                 connection.Execute("INSERT INTO tblMsgFilter (msgpurpose_id, recipient_id, status) VALUES (-1, 'FILTERED', 1)");
             }
 
+            // Retries on: a file that fails is tried again in a second pass.
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            config.AppSettings.Settings["RetryPolicyCount"].Value = "2";
+            config.Save();
+            ConfigurationManager.RefreshSection("appSettings");
+
             host = Program.CreateHost();
             host.Open();
+            Client = Connect(ConfigurationManager.AppSettings["ServiceUserName"], ConfigurationManager.AppSettings["ServicePassword"]);
+        }
+
+        public IeAdapterStreamedService Connect(string userName, string password)
+        {
             var factory = new ChannelFactory<IeAdapterStreamedService>(host.Description.Endpoints[0].Binding,
                 new EndpointAddress(host.BaseAddresses[0], EndpointIdentity.CreateDnsIdentity("localhost")));
-            factory.Credentials.UserName.UserName = "eadaptor";
-            factory.Credentials.UserName.Password = "secret";
+            factory.Credentials.UserName.UserName = userName;
+            factory.Credentials.UserName.Password = password;
             factory.Credentials.ServiceCertificate.DefaultCertificate = host.Description.Behaviors.Find<ServiceCredentials>().ServiceCertificate.Certificate;
             factory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = X509CertificateValidationMode.None;
-            Client = factory.CreateChannel();
+            return factory.CreateChannel();
         }
 
         public void Dispose()
@@ -114,9 +125,11 @@ namespace TalmeRo.eAdaptorOutboundService.Tests
         }
 
         [Fact]
-        public void Ping_answers_true()
+        public void Ping_answers_true_to_the_configured_user_only()
         {
             Assert.True(fixture.Client.Ping());
+            var refused = Assert.Throws<FaultException>(() => fixture.Connect(ConfigurationManager.AppSettings["ServiceUserName"], "wrong").Ping());
+            Assert.Equal("ClientID or Password invalid.", refused.Message);
         }
 
         [Fact]
@@ -124,7 +137,7 @@ namespace TalmeRo.eAdaptorOutboundService.Tests
         {
             fixture.Client.SendStream(new SendStreamRequest
             {
-                Messages = new[] { Message("NOBODY", "norecord.xml"), Message("RECEIVER", "good.xml"), Message("RECEIVER", "good.xml"), Message("FAILING", "failing.xml") }
+                Messages = new[] { Message("RECEIVER", "good.xml"), Message("RECEIVER", "exports/good.xml"), Message("FAILING", "failing.xml"), Message("NOBODY", "norecord.xml") }
             });
 
             Assert.True(File.Exists(Path.Combine(fixture.Delivered, "good.xml")));
@@ -133,10 +146,11 @@ namespace TalmeRo.eAdaptorOutboundService.Tests
             Assert.True(File.Exists(Path.Combine(TempFolder("FAILING"), "error", "failing.xml")));
             Assert.False(File.Exists(Path.Combine(TempFolder("FAILING"), "failing.xml")));
             Assert.True(File.Exists(Path.Combine(TempFolder("NOBODY"), "error", "norecord.xml")));
-            Assert.True(File.Exists(Path.Combine("logs", "NOBODY_()_-_CSH", DateTime.UtcNow.ToString("yyyyMMdd") + ".log")));
+            var logFile = Path.Combine("logs", "RECEIVER_()_-_CSH", DateTime.UtcNow.ToString("yyyyMMdd") + ".log");
+            Assert.True(File.Exists(logFile));
             using (var connection = new SqlConnection(fixture.ConnectionString))
             {
-                Assert.Equal(1, connection.ExecuteScalar<int>("SELECT COUNT(*) FROM tblLogs WHERE msgpurpose_id = 1"));
+                Assert.Equal(1, connection.ExecuteScalar<int>("SELECT COUNT(*) FROM tblLogs WHERE logfile = @logFile AND msgpurpose_id = 1", new { logFile }));
                 var reprocessed = connection.Query<string>("SELECT filename FROM tblReprocessMessage_CM").ToList();
                 Assert.Equal(Path.Combine(TempFolder("FAILING"), "error", "failing.xml"), Assert.Single(reprocessed));
             }
@@ -146,11 +160,12 @@ namespace TalmeRo.eAdaptorOutboundService.Tests
         [InlineData("FILTERED", "ENTCMPSRV")]   // a tblMsgFilter row with msgpurpose_id -1 for the client
         [InlineData("INACTIVE", "ENTCMPSRV")]   // an inactive message purpose
         [InlineData("LOGIXBOARD", "CCPBNEBNE")] // a logixboard client sent by ccpbnebne is disregarded
-        public void SendStream_leaves_filtered_messages_unprocessed(string clientId, string sender)
+        public void SendStream_leaves_filtered_messages_unprocessed_and_delivers_the_rest_of_the_batch(string clientId, string sender)
         {
-            fixture.Client.SendStream(new SendStreamRequest { Messages = new[] { Message(clientId, clientId + ".xml", sender) } });
+            fixture.Client.SendStream(new SendStreamRequest { Messages = new[] { Message(clientId, clientId + ".xml", sender), Message("RECEIVER", "after-" + clientId + ".xml") } });
 
             Assert.False(File.Exists(Path.Combine(fixture.Delivered, clientId + ".xml")));
+            Assert.True(File.Exists(Path.Combine(fixture.Delivered, "after-" + clientId + ".xml")));
             Assert.False(Directory.Exists(Path.Combine(TempFolder(clientId, sender.ToLower()), "error")));
         }
     }

@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.IdentityModel.Selectors;
 using System.ServiceModel;
 
@@ -11,7 +12,7 @@ namespace TalmeRo.eAdaptorOutboundService
         }
         private bool ValidatePassword(string userName, string password)
         {
-            return true;
+            return userName == ConfigurationManager.AppSettings["ServiceUserName"] && password == ConfigurationManager.AppSettings["ServicePassword"];
         }
     }
 }
