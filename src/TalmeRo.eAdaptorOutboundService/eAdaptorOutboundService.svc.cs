@@ -38,12 +38,12 @@ namespace TalmeRo.eAdaptorOutboundService
             Process currentProcess = Process.GetCurrentProcess();
             string emailsubject = string.Empty;
             process_id = currentProcess.Id;
-            string _ = "_-_";
+            string separator = "_-_";
             var integrationModel = new IntegrationModel();
             var recipientModel = new RecipientIntegrationModel();
 
             GlobalVariables.appsettings = ConfigurationManager.AppSettings;
-            var recipientid = request.Messages.Count() >= 1 ? request.Messages[0].ClientID + "_(" + OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name + ")" + _ + request.Messages[0].EmailSubject : "emptyclientid";
+            var recipientid = request.Messages.Count() >= 1 ? request.Messages[0].ClientID + "_(" + OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name + ")" + separator + request.Messages[0].EmailSubject : "emptyclientid";
 
             recipientid = Path.Combine(GlobalVariables.appsettings["LogsFolder"], string.Join("_", (recipientid ?? "").Split(Path.GetInvalidFileNameChars()))).isDirectoryExist();
             var logFilename = Path.Combine(recipientid, DateTime.UtcNow.ToString("yyyyMMdd")) + ".log";
@@ -97,8 +97,7 @@ namespace TalmeRo.eAdaptorOutboundService
                         var xmlfile = readFile.ReadToEnd();
                         var key = getKeyFiles(log, xmlfile, clientid);
 
-                        _ = "_-_";
-                        var recipientwithxmldetails = string.Join("_", (key.recipientid.ToLower() + "_" + key.entrerpriseid.ToLower() + key.companycode.ToLower() + key.serverid.ToLower() + _ + message.EmailSubject.Trim()).Split(Path.GetInvalidFileNameChars()));
+                        var recipientwithxmldetails = string.Join("_", (key.recipientid.ToLower() + "_" + key.entrerpriseid.ToLower() + key.companycode.ToLower() + key.serverid.ToLower() + separator + message.EmailSubject.Trim()).Split(Path.GetInvalidFileNameChars()));
 
                         bool isFileWriteSuccess = false;
                         if (request.Messages.Count() >= 1)
