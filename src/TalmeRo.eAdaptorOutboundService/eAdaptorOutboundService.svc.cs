@@ -142,12 +142,12 @@ namespace TalmeRo.eAdaptorOutboundService
                             log.Information("RecipientID: " + message.ClientID);
                             if (Library.Extensions.IsDiskSpaceAvailable(tempfolder, incomingdatastreamsize))
                             {
-                                saveXMLFIle(out emailsubject, log, xmloutbound_file, ref msgFiles, ref msgCount, message, key, out isFileWriteSuccess);
+                                saveXMLFile(out emailsubject, log, xmloutbound_file, ref msgFiles, ref msgCount, message, key, out isFileWriteSuccess);
                             }
                             else 
                             {
                                 string diskfull_filename = xmloutbound_file.Replace("E:", "F:");
-                                saveXMLFIle(out emailsubject, log, diskfull_filename, ref msgFiles, ref msgCount, message, key, out isFileWriteSuccess);
+                                saveXMLFile(out emailsubject, log, diskfull_filename, ref msgFiles, ref msgCount, message, key, out isFileWriteSuccess);
                                 isFileWriteSuccess = false;
                                 isDiskFull = true;
                                 errorfiles_diskfull.Add(new ErrorFile
@@ -213,7 +213,7 @@ namespace TalmeRo.eAdaptorOutboundService
                 }
             }
         }
-        static void saveXMLFIle(
+        static void saveXMLFile(
             out string emailsubject,
             Logger log,
             string xmloutbound_file,
