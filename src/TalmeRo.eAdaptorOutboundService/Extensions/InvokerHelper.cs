@@ -29,9 +29,9 @@ namespace TalmeRo.eAdaptorOutboundService.Extensions
                 var _assembly = System.Reflection.Assembly.LoadFrom(Path.Combine(appPath,method.procedures[0].dllFile));
 
                 // Get the dll's type definition from the given dll file
-                Type className = _assembly.GetType(method.procedures[0].className);
+                Type classType = _assembly.GetType(method.procedures[0].className);
 
-                result = className.InvokeMember(
+                result = classType.InvokeMember(
                         method.procedures[0].procedureName,
                         BindingFlags.InvokeMethod | BindingFlags.Static | BindingFlags.Public
                         , null, null, args);
@@ -46,7 +46,7 @@ namespace TalmeRo.eAdaptorOutboundService.Extensions
                 throw ex;
             }
 
-            return Task.FromResult((object)result);
+            return Task.FromResult(result);
         }
     }
 }
