@@ -888,17 +888,15 @@ if (item.model.sends[0].uri.ToLower().Contains("3dlogistics"))
                 if (result is ValueTuple<bool, string> returnedTuple)
                 {
                     tupleResult = returnedTuple;
-                    object returnedObject = tupleResult.procedureResult;
-                    string returnedString = tupleResult.procedureMsg;
 
-                    switch (returnedObject)
+                    switch (tupleResult.procedureResult)
                     {
                         case true:
-                            return (T)(object)(InvokeMethodReturn.Success, returnedString);
+                            return (T)(object)(InvokeMethodReturn.Success, tupleResult.procedureMsg);
                         case false:
-                            return (T)(object)(InvokeMethodReturn.Error, returnedString);
+                            return (T)(object)(InvokeMethodReturn.Error, tupleResult.procedureMsg);
                         default:
-                            return (T)(object)(InvokeMethodReturn.Failed, returnedString);
+                            return (T)(object)(InvokeMethodReturn.Failed, tupleResult.procedureMsg);
                     }
                 }
                 else
