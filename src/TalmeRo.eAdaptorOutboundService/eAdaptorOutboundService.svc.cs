@@ -689,7 +689,7 @@ if (item.model.sends[0].uri.ToLower().Contains("3dlogistics"))
                     recipientModel.xsltFiles = integrationModel.xsltFiles.Where(x => x.msgpurpose_id == recipientModel.msgpurpose.Id).ToList();
                     recipientModel.recipientcountmsg = integrationModel.recipientcountmsg.Where(x => x.msgpurposeid == recipientModel.msgpurpose.Id).FirstOrDefault();
 
-                    using (var log2 = new LoggerConfiguration()
+                    using (var recordLog = new LoggerConfiguration()
                                           .WriteTo.File(GlobalVariables.appsettings["LogsFolder"] + "/RECORDLOGS.log",
                                                         outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
                                           .CreateLogger())
@@ -717,15 +717,15 @@ if (item.model.sends[0].uri.ToLower().Contains("3dlogistics"))
                                     var fieldsAndValues = json.ToObject<Dictionary<string, object>>();
                                     sql = Library.Extensions.GenerateInsert("tblLogs", fieldsAndValues, new List<string> { "id" });
 
-                                    log2.Information(data);
-                                    log2.Information(sql.Trim());
+                                    recordLog.Information(data);
+                                    recordLog.Information(sql.Trim());
                                     connection.Execute(sql);
                                 }
                             }
                         }
                         catch (Exception ex)
                         {
-                            log2.Error(ex.Message);
+                            recordLog.Error(ex.Message);
                         }
                     }
                     return true;
