@@ -67,7 +67,6 @@ namespace TalmeRo.eAdaptorOutboundService
                 {
                     var SenderID = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
                     var clientid = string.Empty;
-                    var Newfilename = string.Empty;
                     var tempfolder = string.Empty;
                     int counter = 0;
                     SetIntegrationModel(log, ref counter, ref integrationModel);
@@ -249,10 +248,7 @@ namespace TalmeRo.eAdaptorOutboundService
             List<ErrorFile> ErrorFiles = new List<ErrorFile>();
             await Task.Factory.StartNew(() =>
             {
-                string result = string.Empty;
-                string flag = string.Empty;
                 string emailSubject = string.Empty;
-                var Newfilename = string.Empty;
                 GlobalVariables.ErrorFiles = new List<ErrorFile>();
                 ErrorFiles = new List<ErrorFile>();
                 InvokeMethodReturn hasGood = InvokeMethodReturn.Failed;
