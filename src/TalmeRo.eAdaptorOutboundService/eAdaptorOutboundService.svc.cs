@@ -456,7 +456,7 @@ namespace TalmeRo.eAdaptorOutboundService
                                     }
 
                                     else
-if (item.model.sends[0].uri.ToLower().Contains("3dlogistics"))
+                                    if (item.model.sends[0].uri.ToLower().Contains("3dlogistics"))
                                         originalFile.CopyTo(Path.Combine(@"E:\eAdaptorOutboundService\Reprocess\3dl_ellavan".isDirectoryExist(), errorFilename), true);
 
                                     else if (Library.Extensions.ToSafeLowerString(item.model.msgpurpose.RecipientId) == "ccpbnebne")
