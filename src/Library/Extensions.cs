@@ -43,6 +43,12 @@ namespace Library
             return path;
         }
 
+        // The name with each character that a file or folder name can't hold replaced by '_'.
+        public static string ToSafeFileName(this string name)
+        {
+            return string.Join("_", name.Split(Path.GetInvalidFileNameChars()));
+        }
+
         // Returns the file name with the first free number appended: name_1.xml, name_2.xml ...
         public static string AppendFileNumberIfExists(string path)
         {

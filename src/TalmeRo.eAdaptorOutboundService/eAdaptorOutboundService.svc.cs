@@ -45,7 +45,7 @@ namespace TalmeRo.eAdaptorOutboundService
             GlobalVariables.appsettings = ConfigurationManager.AppSettings;
             var recipientid = request.Messages.Count() >= 1 ? request.Messages[0].ClientID + "_(" + OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name + ")" + separator + request.Messages[0].EmailSubject : "emptyclientid";
 
-            recipientid = Path.Combine(GlobalVariables.appsettings["LogsFolder"], string.Join("_", (recipientid ?? "").Split(Path.GetInvalidFileNameChars()))).isDirectoryExist();
+            recipientid = Path.Combine(GlobalVariables.appsettings["LogsFolder"], (recipientid ?? "").ToSafeFileName()).isDirectoryExist();
             var logFilename = Path.Combine(recipientid, DateTime.UtcNow.ToString("yyyyMMdd")) + ".log";
 
             using (var log = new LoggerConfiguration()
@@ -96,7 +96,7 @@ namespace TalmeRo.eAdaptorOutboundService
                         var xmlfile = readFile.ReadToEnd();
                         var key = getKeyFiles(log, xmlfile, clientid);
 
-                        var recipientwithxmldetails = string.Join("_", (key.recipientid.ToLower() + "_" + key.entrerpriseid.ToLower() + key.companycode.ToLower() + key.serverid.ToLower() + separator + message.EmailSubject.Trim()).Split(Path.GetInvalidFileNameChars()));
+                        var recipientwithxmldetails = (key.recipientid.ToLower() + "_" + key.entrerpriseid.ToLower() + key.companycode.ToLower() + key.serverid.ToLower() + separator + message.EmailSubject.Trim()).ToSafeFileName();
 
                         bool isFileWriteSuccess = false;
                         if (request.Messages.Count() >= 1)
